@@ -425,6 +425,7 @@ namespace TelvoVan {
             line2 = GetTemplateChild("Line2") as TextBlock;
             line3 = GetTemplateChild("Line3") as TextBlock;
             line4 = GetTemplateChild("Line4") as TextBlock;
+            DisplayAd();
 
             clickTarget = GetTemplateChild("ClickTarget") as UIElement;
             clickTarget.MouseLeftButtonDown += OnClickTargetMouseLeftButtonDown;

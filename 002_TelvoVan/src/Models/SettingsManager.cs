@@ -18,7 +18,7 @@ namespace TelvoVan.Models {
             IsolatedStorageFile isoFile = IsolatedStorageFile.GetUserStoreForApplication();
 
             // A missing file means a first run, so a new installation id is created.
-            if (!isoFile.FileExists(String.Concat(StorageDirectory, "\\settings.xml"))) {
+            if (!isoFile.FileExists(String.Concat(StorageDirectory, "/settings.xml"))) {
                 // no file yet, creating one
                 return CreateSettings();
             }
@@ -26,7 +26,7 @@ namespace TelvoVan.Models {
                 try {
                     XmlSerializer serializer = new XmlSerializer(typeof(ControlSettings));
 
-                    using (IsolatedStorageFileStream isoStream = new IsolatedStorageFileStream(String.Concat(StorageDirectory, "\\settings.xml"), FileMode.Open, isoFile)) {
+                    using (IsolatedStorageFileStream isoStream = new IsolatedStorageFileStream(String.Concat(StorageDirectory, "/settings.xml"), FileMode.Open, isoFile)) {
                         ControlSettings settings = (ControlSettings)serializer.Deserialize(isoStream);
                         isoStream.Close();
 
@@ -70,7 +70,7 @@ namespace TelvoVan.Models {
             XmlSerializer serializer = new XmlSerializer(typeof(ControlSettings));
 
             // Create truncates any existing file, so each save replaces the whole content.
-            using (IsolatedStorageFileStream isoStream = new IsolatedStorageFileStream(String.Concat(StorageDirectory, "\\settings.xml"), FileMode.Create, isoFile)) {
+            using (IsolatedStorageFileStream isoStream = new IsolatedStorageFileStream(String.Concat(StorageDirectory, "/settings.xml"), FileMode.Create, isoFile)) {
                 serializer.Serialize(isoStream, settings);
                 isoStream.Close();
             }
