@@ -19,10 +19,10 @@ namespace tests {
         }
 
         /// <summary>Opens MainPage and leaves the dispatcher to the test.</summary>
-        public static StringWriter Open(string input = "") {
+        public static StringWriter Open() {
             ClearSettings();
             var output = new StringWriter();
-            Emulator.Start(new App(), new string[0], new StringReader(input), output);
+            Emulator.Start(new App(), new string[0], new StringReader(""), output);
             return output;
         }
 

@@ -27,12 +27,12 @@ namespace WindowsPhone {
         /// <summary>Runs the app until the input ends or the back key leaves its first page.</summary>
         public static void Run(Application app, string[] args, TextReader input, TextWriter output) {
             Start(app, args, input, output);
+            var dispatcher = Dispatcher.Current;
             var done = new SemaphoreSlim(0);
             Action<Action> invoke = action => {
-                Dispatcher.Current.Post(state => { action(); done.Release(); }, null);
+                dispatcher.Post(state => { action(); done.Release(); }, null);
                 done.Wait();
             };
-            var dispatcher = Dispatcher.Current;
             new Thread(() => {
                 string line;
                 while ((line = input.ReadLine()) != null) {
