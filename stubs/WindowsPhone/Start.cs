@@ -62,7 +62,7 @@ namespace WindowsPhone {
             culture.DateTimeFormat.LongTimePattern = culture.DateTimeFormat.LongTimePattern.Replace('\u202F', ' ');
             CultureInfo.CurrentCulture = culture;
             PhoneApplicationService.Current.Launch();
-            var manifest = XDocument.Load(app.GetType().Assembly.GetManifestResourceStream("Properties/WMAppManifest.xml"));
+            var manifest = XamlReader.Resource(app.GetType().Assembly, "Properties/WMAppManifest.xml");
             var task = manifest.Descendants().First(e => e.Name.LocalName == "DefaultTask");
             Frame.Navigate(new Uri("/" + task.Attribute("NavigationPage").Value, UriKind.Relative));
         }
@@ -137,7 +137,7 @@ namespace WindowsPhone {
         }
 
         internal static ResourceDictionary Theme(Assembly assembly) {
-            var root = XDocument.Load(assembly.GetManifestResourceStream("Themes/Generic.xaml")).Root;
+            var root = Resource(assembly, "Themes/Generic.xaml");
             return (ResourceDictionary)new XamlReader(assembly, null, new Dictionary<string, object>()).Create(root);
         }
 
@@ -150,7 +150,12 @@ namespace WindowsPhone {
             var path = uri.OriginalString.TrimStart('/');
             int i = path.IndexOf(";component/");
             assembly = i < 0 ? Application.Current.GetType().Assembly : Assembly.Load(path.Substring(0, i));
-            return XDocument.Load(assembly.GetManifestResourceStream(i < 0 ? path : path.Substring(i + 11))).Root;
+            return Resource(assembly, i < 0 ? path : path.Substring(i + 11));
+        }
+
+        /// <summary>An XML file that the build embedded under its path.</summary>
+        internal static XElement Resource(Assembly assembly, string path) {
+            return XDocument.Load(assembly.GetManifestResourceStream(path)).Root;
         }
 
         private object Create(XElement e) {
