@@ -115,7 +115,7 @@ namespace TelvoVan {
             networkManager = new NetworkManager(Version);
             networkManager.AdLoaded += OnNetworkManagerAdLoaded;
             networkManager.AdLoadingError += OnNetworkManagerAdLoadingError;
-            networkManager.ClickLogCompleted += OnClickLoadCompleted;
+            networkManager.ClickLogCompleted += OnClickLogCompleted;
 
             this.Loaded += OnLoaded;
             this.Unloaded += OnUnloaded;
@@ -157,7 +157,7 @@ namespace TelvoVan {
 
                 // getting all telvovan vars 
                 networkManager.InstallationId = settings.InstallationId.ToString("N");
-                // A click saved on an earlier run is reported now; OnClickLoadCompleted clears it
+                // A click saved on an earlier run is reported now; OnClickLogCompleted clears it
                 // once logging finishes.
                 if (settings.ClickedAdId != null) {
                     networkManager.LogPreviousClick((int)settings.ClickedAdId);
@@ -535,7 +535,7 @@ namespace TelvoVan {
             OnAdLoadingError(e.Error);
         }
 
-        void OnClickLoadCompleted(object sender, EventArgs e) {
+        void OnClickLogCompleted(object sender, EventArgs e) {
             settings.ClickedAdId = null;
             try {
                 SettingsManager.SaveSettings(settings);
